@@ -3,6 +3,7 @@ namespace Netlimiter
     using System;
     using Microsoft.Extensions.Logging;
     using NLog;
+    using ILogger = Microsoft.Extensions.Logging.ILogger;
 
     /// <summary>
     /// A factory for NLog loggers.
