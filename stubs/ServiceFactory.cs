@@ -47,7 +47,7 @@ namespace CoreLib.WindowsService
                 installer.Context = new InstallContext(null,
                     new[] { "/assemblypath=" + Assembly.GetEntryAssembly().Location });
                 installer.Install(new Hashtable());
-                config.AfterInstall?.Invoke(config);
+                config.AfterInstall(config);
                 return;
             }
 
