@@ -117,8 +117,6 @@ namespace Netlimiter
                     // The exception is passed to NLog separately from the formatted text, so NLog
                     // layouts can still render the exception themselves.
                     _logger.Log(nLogLevel, exception, formatter(state, exception));
-                    if (exception != null)
-                        _ = exception.StackTrace;
                 }
             }
 
