@@ -141,7 +141,7 @@ namespace NLSvc
             _logger.Trace("<<");
         }
 
-        private static void OnAfterInstall(ServiceConfig obj)
+        private static void OnAfterInstall(ServiceConfig config)
         {
             _logger.Info("After install");
             // Registering the engine happens only after a successful service install, in the same
