@@ -103,7 +103,7 @@ namespace NLSvc
     {
         private static readonly NLog.Logger _logger = NLog.LogManager.GetCurrentClassLogger();
 
-        private static ManualResetEvent _event = new ManualResetEvent(false);
+        private static ManualResetEvent _stopEvent = new ManualResetEvent(false);
 
 
         private static void Main(string[] args)
@@ -149,17 +149,17 @@ namespace NLSvc
             NLServiceControl.Install();
         }
 
-        private static Thread _thr;
+        private static Thread _mainThread;
         private static void OnStart()
         {
             _logger.Info("Starting service main thread");
-            _thr = new Thread(MainThreadProc);
+            _mainThread = new Thread(MainThreadProc);
             // The apartment state must be set before Start. The engine thread is STA, unlike a
             // default thread pool thread.
-            _thr.SetApartmentState(ApartmentState.STA);
+            _mainThread.SetApartmentState(ApartmentState.STA);
             // OnStart returns right after launching the thread, so the service controller does not
             // wait on engine startup.
-            _thr.Start();
+            _mainThread.Start();
             _logger.Info("Service started");
         }
 
@@ -191,7 +191,7 @@ namespace NLSvc
                 // the single-thread context, so the teardown below runs on the engine thread.
                 await Task.Run(async () =>
                 {            
-                    _event.WaitOne();
+                    _stopEvent.WaitOne();
                     await Task.CompletedTask;
                 });
 
@@ -232,12 +232,12 @@ namespace NLSvc
         {
             _logger.Info("Stopping service");
             // Setting the event releases the wait in MainThreadProc and starts the teardown there.
-            _event.Set();
+            _stopEvent.Set();
 
             _logger.Info("Waiting for the main thread to stop...");
             // Blocks until teardown has finished, so the service reports stopped only after the
             // engine is stopped and destroyed.
-            _thr.Join();
+            _mainThread.Join();
 
             _logger.Info("Main thread stopped");
             _logger.Info("Service stopped");
